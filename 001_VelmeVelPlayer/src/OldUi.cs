@@ -180,6 +180,7 @@ public sealed class ManagerForm : Form
     async Task RefreshSetup()
     {
         await engine.PollNow();
+        if (saved.Secret != "") setup = await engine.Setup();
     }
     async Task HandleAction(JsonElement message)
     {
@@ -224,7 +225,7 @@ public sealed class ManagerForm : Form
             await Task.Delay(100);
         }
         if (!loaded) throw new("Native setup bridge did not answer the initial checks");
-        await using FileStream image = File.Create(Path.Combine(AppContext.BaseDirectory, "wizard-test.png"));
+        using FileStream image = File.Create(Path.Combine(AppContext.BaseDirectory, "wizard-test.png"));
         await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, image);
     }
     internal void StopForUpdate()

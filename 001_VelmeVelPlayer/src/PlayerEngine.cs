@@ -331,7 +331,7 @@ public sealed class PlayerEngine : IDisposable
                     };
                     var filename = Safe(asset) + ext;
                     var destination = Path.Combine(shell, "media", filename);
-                    await using (var file = File.Create(destination + ".part"))
+                    using (var file = File.Create(destination + ".part"))
                         await response.Content.CopyToAsync(file);
                     File.Move(destination + ".part", destination, true);
                     assets[asset] = "https://player.velmevel.local/media/" + filename;

@@ -77,7 +77,7 @@ public static class RendererTest
                 deadline = DateTime.UtcNow.AddSeconds(25);
                 while (windows.Any(w => w.State != "playing") && DateTime.UtcNow < deadline) await Task.Delay(50);
                 if (windows.Any(w => w.State != "playing")) throw new Exception("A coordinated renderer did not play");
-                await using (var file = File.Create(Path.Combine(AppContext.BaseDirectory, "renderer-test.png")))
+                using (var file = File.Create(Path.Combine(AppContext.BaseDirectory, "renderer-test.png")))
                     await windows[0].View.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, file);
                 var ranges = new List<double>();
                 if (video)

@@ -114,7 +114,7 @@ public static class SportsOutageTest {
                   limitation = "Renderer-only real WiFi outage; remote resynchronisation and full Manager recovery not tested"
                 };
                 File.WriteAllText(Path.Combine(directory, "result.json"), Json.Write(result));
-                await using var picture = File.Create(Path.Combine(directory, "reconnected.png"));
+                using var picture = File.Create(Path.Combine(directory, "reconnected.png"));
                 await window.View.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, picture);
                 label.Text = $"Wi-Fi restored — test recorded ({offlineSeconds/60}m {offlineSeconds%60}s).\nReturn to Codex and say ‘Wi-Fi is back on’. Close this test window when finished.";
               }

@@ -10,7 +10,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
-using VelmeVel.Agent;
 
 namespace VelmeVel.Player;
 public static class SportsRendererTest {
@@ -70,7 +69,7 @@ public static class SportsRendererTest {
         while(!(await windows[^1].View.CoreWebView2.ExecuteScriptAsync("document.querySelector('.sports-clock-warning')?.textContent||''")).Contains("verification")){if(DateTime.UtcNow>=warningDeadline)throw new Exception("Offline restart did not flag clock uncertainty");await Task.Delay(200);}
         if(!power.Active)throw new Exception("Power protection was lost during renderer replacement");
         // Only the first window is captured as a PNG next to the executable.
-        await using(var file=File.Create(Path.Combine(AppContext.BaseDirectory,"sports-renderer-test.png")))await windows[0].View.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,file);
+        using(var file=File.Create(Path.Combine(AppContext.BaseDirectory,"sports-renderer-test.png")))await windows[0].View.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,file);
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory,"sports-renderer-result.json"),Json.Write(new{success=true,windows=3,checks=new[]{"shared clock projection","score update","renderer replacement","offline uncertainty","power retained"},browser=env.BrowserVersionString,scope="Offscreen WebView2 test. Not physical monitor, real network-outage, reboot or inactivity acceptance."}));
         exit=0;
       }catch(Exception e){File.WriteAllText(Path.Combine(AppContext.BaseDirectory,"sports-renderer-result.json"),Json.Write(new{success=false,error=e.ToString()}));}

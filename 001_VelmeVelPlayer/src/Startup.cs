@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace VelmeVel.Player;
 
 public static class Startup {
-  const string Key=@"Software\Microsoft\Windows\CurrentVersion\Run",Name="ZalvaLix";
+  const string Key=@"Software\Microsoft\Windows\CurrentVersion\Run",Name="VelmeVelPlayer";
   /// <summary>
   /// Enabled is true only when the value exactly equals the quoted current process path followed by
   /// --background. An entry pointing to another copy reads as disabled.
@@ -44,7 +44,7 @@ public static class Startup {
   /// Returns at once when already running from the target. Otherwise every file is copied with its
   /// relative path kept, overwriting older copies.
   /// </summary>
-  public static string Install() { var target=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","ZalvaLix"); if(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar).Equals(target,StringComparison.OrdinalIgnoreCase))return target; Directory.CreateDirectory(target); foreach(var file in Directory.GetFiles(AppContext.BaseDirectory,"*",SearchOption.AllDirectories)) {var rel=Path.GetRelativePath(AppContext.BaseDirectory,file);var dest=Path.Combine(target,rel);Directory.CreateDirectory(Path.GetDirectoryName(dest)!);File.Copy(file,dest,true);} return target;}
+  public static string Install() { var target=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","VelmeVelPlayer"); if(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar).Equals(target,StringComparison.OrdinalIgnoreCase))return target; Directory.CreateDirectory(target); foreach(var file in Directory.GetFiles(AppContext.BaseDirectory,"*",SearchOption.AllDirectories)) {var rel=Path.GetRelativePath(AppContext.BaseDirectory,file);var dest=Path.Combine(target,rel);Directory.CreateDirectory(Path.GetDirectoryName(dest)!);File.Copy(file,dest,true);} return target;}
 }
 /// <summary>
 /// A root outside a temp folder with the expected prefix, or a missing one, returns 2. The method

@@ -7,12 +7,12 @@ using System.Text.RegularExpressions;
 namespace VelmeVel.Player;
 public class SyncResult
 {
-    public int Revision { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("configRevision")] public int Revision { get; set; }
     public Candidate? Candidate { get; set; }
     public RemoteCommand? Command { get; set; }
     public long ServerTime { get; set; }
     public List<PlaybackControl> Controls { get; set; } = [];
-    public Layout Config { get; set; } = new();
+    [System.Text.Json.Serialization.JsonPropertyName("layout")] public Layout Config { get; set; } = new();
 }
 public class SavedState
 {

@@ -69,7 +69,7 @@ static class Package
                 if(entry.Name!="")
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                    await using var source=entry.Open();await using var destination=File.Create(path);await source.CopyToAsync(destination);
+                    using var source=entry.Open();using var destination=File.Create(path);await source.CopyToAsync(destination);
                 }
                 // Progress is entries done times 100 over the total, so 3 of 12 entries reports
                 // 25, and the last entry reports 100.

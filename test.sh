@@ -1,0 +1,6 @@
+#!/bin/sh
+# Builds both programs and the tests, then runs the tests under Mono and Xvfb.
+set -e
+cd "$(dirname "$0")"
+dotnet build VelmeVel.slnx -c Release
+xvfb-run -a -s "-screen 0 1920x1080x24" mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/VelmeVel.Tests.dll
