@@ -3,4 +3,4 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build VelmeVel.slnx -c Release
-xvfb-run -a -s "-screen 0 1920x1080x24" mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/VelmeVel.Tests.dll
+xvfb-run -a -s "-screen 0 1920x1080x24" mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/VelmeVel.Tests.dll -noshadow

@@ -1,0 +1,42 @@
+using System.Diagnostics;
+using VelmeVel.Player;
+
+namespace VelmeVel.Tests;
+
+public class PlatformTests
+{
+    [Fact]
+    public void PowerProtectionActivatesAndReleasesThroughTheSystemCall()
+    {
+        using var power = new PowerProtection();
+        power.Update(true, true);
+        // Xvfb's screen saver has a timeout, so the warning is the screen saver's.
+        Assert.True(SpinWait.SpinUntil(() => power.Active && power.Warning.StartsWith("Screen saver suppression"), 2000));
+        Assert.Equal("Protection Active", power.Status);
+        Assert.Equal(0, power.Error);
+        power.Update(true, false);
+        Assert.True(SpinWait.SpinUntil(() => !power.Active && power.Status == "Protection Inactive", 2000));
+        Assert.False(PowerProtection.ScreensaverBlocked);
+    }
+
+    [Fact]
+    public void PowerProtectionReportsARefusedRequest()
+    {
+        using var power = new PowerProtection(_ => 0);
+        power.Update(true, true);
+        Assert.True(SpinWait.SpinUntil(() => power.Status.StartsWith("Unable to Prevent Sleep"), 2000));
+        Assert.False(power.Active);
+        Assert.False(PowerProtection.Suppress(0x0112, new IntPtr(0xF140)));
+    }
+
+    [Fact]
+    public void DetectGivesStableScreenIdsAcrossRuns()
+    {
+        var first = MonitorCatalog.Detect().Single();
+        Assert.True(first.Stable);
+        Assert.Matches("^[0-9a-f]{64}$", first.Id);
+        Assert.Equal(new Rectangle(0, 0, 1920, 1080), first.Bounds);
+        Assert.Equal(104, first.Scale); // Xvfb reports 100 dots per inch
+        Assert.Equal(first.Id, MonitorCatalog.Detect().Single().Id);
+    }
+}
