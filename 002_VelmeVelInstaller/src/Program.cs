@@ -13,7 +13,7 @@ static class Package
     /// Paths are relative to the install folder. A release missing any of these fails
     /// ValidateFolder.
     /// </summary>
-    public static readonly string[] Required = ["VelmeVelPlayer.exe","VelmeVelPlayer.dll","VelmeVelPlayer.runtimeconfig.json","coreclr.dll","hostfxr.dll","hostpolicy.dll","System.Private.CoreLib.dll","Microsoft.Web.WebView2.Core.dll","Microsoft.Web.WebView2.WinForms.dll","shell/renderer.html","shell/windows-setup.html","shell/windows-setup.js","player-settings.json","uninstall.ps1","MicrosoftEdgeWebview2Setup.exe"];
+    public static readonly string[] Required = ["VelmeVelPlayer.exe","VelmeVelPlayer.exe.config","libvelmevelwin32.so","System.Text.Json.dll","System.Text.Encodings.Web.dll","System.Memory.dll","System.Buffers.dll","System.Numerics.Vectors.dll","System.Runtime.CompilerServices.Unsafe.dll","System.Threading.Tasks.Extensions.dll","System.ValueTuple.dll","Microsoft.Bcl.AsyncInterfaces.dll","Microsoft.Web.WebView2.Core.dll","Microsoft.Web.WebView2.WinForms.dll","shell/renderer.html","shell/windows-setup.html","shell/windows-setup.js","player-settings.json","uninstall.ps1","MicrosoftEdgeWebview2Setup.exe"];
     public static void Log(string stage,Exception? error=null)
     {
         // Logging must never abort setup, so any failure to write the log is swallowed. Only the
@@ -123,7 +123,7 @@ static class Package
         ValidateFolder(target);
         // Hide one required runtime file to prove validation rejects the gap, then put it back
         // before the next step needs it.
-        var removed=Path.Combine(target,"coreclr.dll");File.Move(removed,removed+".held");
+        var removed=Path.Combine(target,"System.Text.Json.dll");File.Move(removed,removed+".held");
         var rejected=false;try{ValidateFolder(target);}catch(IOException){rejected=true;}
         File.Move(removed+".held",removed);if(!rejected)throw new Exception("Missing dependency accepted");
         checks.Add("PASS missing runtime dependency rejected");
