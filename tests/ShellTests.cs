@@ -26,4 +26,8 @@ public class ShellTests
     [Fact]
     public void SetupPageAnswersThroughTheBridge() =>
         Assert.StartsWith("PASS", Run("--wizard-test", "wizard-test-result.txt"));
+
+    [Fact]
+    public void ReliabilityRunSyncsRecoversAndPlaysFromCache() =>
+        Assert.DoesNotContain("FAIL", Run("--reliability-test", "native-reliability-result.txt"));
 }
