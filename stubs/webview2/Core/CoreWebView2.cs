@@ -113,6 +113,9 @@ public class CoreWebView2Environment
         var folder = Path.GetFullPath(userDataFolder ?? Path.Combine(Path.GetTempPath(), "webview2-" + Process.GetCurrentProcess().Id));
         lock (running) if (running.TryGetValue(folder, out var open) && !open.browser.HasExited) return open;
         Directory.CreateDirectory(folder);
+        // A browser left by a host that was killed still holds the folder: end it, as its host is gone.
+        foreach (var left in Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _)))
+            try { if (File.ReadAllText(Path.Combine(left, "cmdline")).Contains("--user-data-dir=" + folder + "\0")) { using var old = Process.GetProcessById(int.Parse(Path.GetFileName(left))); old.Kill(); old.WaitForExit(5000); } } catch { }
         var portFile = Path.Combine(folder, "DevToolsActivePort");
         File.Delete(portFile);
         var browser = Process.Start(new ProcessStartInfo(Chromium()!, string.Join(" ", "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking",
