@@ -56,7 +56,9 @@ sealed class DevTools
         var id = Interlocked.Increment(ref next);
         var answer = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         pending[id] = answer;
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?> { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new { }, ["sessionId"] = session }.Where(p => p.Value != null).ToDictionary(p => p.Key, p => p.Value));
+        var message = new Dictionary<string, object> { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new { } };
+        if (session != null) message["sessionId"] = session;
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(message);
         lock (gate) sending = sending.ContinueWith(_ => socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None)).Unwrap()
             .ContinueWith(t => { if (t.IsFaulted && pending.TryRemove(id, out var a)) a.TrySetException(t.Exception!.InnerException!); });
         return answer.Task;
@@ -114,8 +116,8 @@ public class CoreWebView2Environment
         lock (running) if (running.TryGetValue(folder, out var open) && !open.browser.HasExited) return open;
         Directory.CreateDirectory(folder);
         // A browser left by a host that was killed still holds the folder: end it, as its host is gone.
-        foreach (var left in Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _)))
-            try { if (File.ReadAllText(Path.Combine(left, "cmdline")).Contains("--user-data-dir=" + folder + "\0")) { using var old = Process.GetProcessById(int.Parse(Path.GetFileName(left))); old.Kill(); old.WaitForExit(5000); } } catch { }
+        foreach (var (id, _) in UsingFolder(folder))
+            try { using var old = Process.GetProcessById(id); old.Kill(); old.WaitForExit(5000); } catch { }
         var portFile = Path.Combine(folder, "DevToolsActivePort");
         File.Delete(portFile);
         var browser = Process.Start(new ProcessStartInfo(Chromium()!, string.Join(" ", "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking",
@@ -140,19 +142,21 @@ public class CoreWebView2Environment
         return environment;
     }
     public CoreWebView2ControllerOptions CreateCoreWebView2ControllerOptions() => new();
-    /// <summary>The browser and its children, from /proc: renderers carry --type=renderer.</summary>
-    public IReadOnlyList<CoreWebView2ProcessInfo> GetProcessInfos()
+    /// <summary>The Chromium processes, from /proc, that run with this data folder, and their command lines.</summary>
+    static IEnumerable<(int Id, string Command)> UsingFolder(string folder)
     {
-        var list = new List<CoreWebView2ProcessInfo> { new(browser.Id, CoreWebView2ProcessKind.Browser) };
         foreach (var dir in Directory.GetDirectories("/proc"))
         {
-            if (!int.TryParse(Path.GetFileName(dir), out var pid) || pid == browser.Id) continue;
-            string command; try { command = File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' '); } catch { continue; }
-            if (!command.Contains("--user-data-dir=" + folder)) continue;
-            list.Add(new(pid, command.Contains("--type=renderer") ? CoreWebView2ProcessKind.Renderer : command.Contains("--type=gpu") ? CoreWebView2ProcessKind.Gpu : CoreWebView2ProcessKind.Utility));
+            if (!int.TryParse(Path.GetFileName(dir), out var pid)) continue;
+            // The browser keeps its arguments apart with NULs; the processes it forks show them as one line.
+            string command; try { command = File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' ') + " "; } catch { continue; }
+            if (command.Contains("--user-data-dir=" + folder + " ")) yield return (pid, command);
         }
-        return list;
     }
+    /// <summary>The browser and its children: renderers carry --type=renderer.</summary>
+    public IReadOnlyList<CoreWebView2ProcessInfo> GetProcessInfos() =>
+        [new(browser.Id, CoreWebView2ProcessKind.Browser), .. UsingFolder(folder).Where(p => p.Id != browser.Id).Select(p =>
+            new CoreWebView2ProcessInfo(p.Id, p.Command.Contains("--type=renderer") ? CoreWebView2ProcessKind.Renderer : p.Command.Contains("--type=gpu") ? CoreWebView2ProcessKind.Gpu : CoreWebView2ProcessKind.Utility))];
     internal async Task<CoreWebView2> CreateView(string profile, int width, int height)
     {
         Task<JsonElement>? context = null;
