@@ -204,7 +204,7 @@ public class CoreWebView2
         await Send("Page.addScriptToEvaluateOnNewDocument", new { source = bridge });
         await Send("Fetch.enable", new { patterns = new[] { new { urlPattern = "*", requestStage = "Request" } } });
         await Resize(width, height);
-        await Send("Page.startScreencast", new { format = "jpeg", quality = 80, everyNthFrame = 2 });
+        await Send("Page.startScreencast", new { format = "jpeg", quality = 80, everyNthFrame = 1 });
     }
     internal Task Resize(int width, int height) => Send("Emulation.setDeviceMetricsOverride", new { width = Math.Max(1, width), height = Math.Max(1, height), deviceScaleFactor = 1, mobile = false });
     internal void Input(string method, object parameters) { if (!closed) _ = Send(method, parameters); }

@@ -26,7 +26,8 @@ public class WebView2 : Control
         view.Frame += bytes =>
         {
             if (!IsHandleCreated || IsDisposed) return;
-            var image = Image.FromStream(new MemoryStream(bytes));
+            // A copy in memory: libgdiplus left the decoded JPEG itself undrawn at the origin.
+            using var decoded = Image.FromStream(new MemoryStream(bytes)); Image image = new Bitmap(decoded);
             BeginInvoke(new Action(() => { var old = frame; frame = image; old?.Dispose(); Invalidate(); }));
         };
         if (IsDisposed) view.Close(); else CoreWebView2 = view;
