@@ -36,4 +36,19 @@ public class DiagnosticsTests : StoreTest
         Assert.False(File.Exists(log + ".4"));
         Assert.EndsWith("stage [credential]" + Environment.NewLine, File.ReadAllText(log));
     }
+
+    [Fact]
+    public void ExportZipLeavesOutPairingSecretAndCleansLogs()
+    {
+        Diagnostics.Log("sync-failed", "https://org.example/api/windows/sync?token=abc");
+        var zip = Path.Combine(Root, "diagnostics.zip");
+        Diagnostics.Export(zip, new SavedState { Secret = "pairing-secret-123", Config = new() { Assignments = [new() { Id = "lobby", ExternalUrl = "https://cam.example" }] } });
+        using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+        Assert.Subset(archive.Entries.Select(e => e.FullName).ToHashSet(), new HashSet<string> { "system.txt", "recovery.json", "screens.json", "layout-summary.json", "logs/player.log" });
+        var all = string.Concat(archive.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()));
+        Assert.DoesNotContain("pairing-secret-123", all);
+        Assert.DoesNotContain("org.example", all);
+        Assert.Contains("Paired: True", all);
+        Assert.Contains("\"hasExternalUrl\":true", all);
+    }
 }

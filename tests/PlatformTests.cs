@@ -32,11 +32,11 @@ public class PlatformTests
     [Fact]
     public void DetectGivesStableScreenIdsAcrossRuns()
     {
-        var first = MonitorCatalog.Detect().Single();
-        Assert.True(first.Stable);
-        Assert.Matches("^[0-9a-f]{64}$", first.Id);
-        Assert.Equal(new Rectangle(0, 0, 1920, 1080), first.Bounds);
-        Assert.Equal(104, first.Scale); // Xvfb reports 100 dots per inch
-        Assert.Equal(first.Id, MonitorCatalog.Detect().Single().Id);
+        var screens = MonitorCatalog.Detect();
+        Assert.All(screens, s => Assert.True(s.Stable));
+        Assert.All(screens, s => Assert.Matches("^[0-9a-f]{64}$", s.Id));
+        Assert.Equal([new Rectangle(0, 0, 1920, 1080), new Rectangle(0, 0, 1280, 720)], screens.Select(s => s.Bounds)); // test.sh's two Xvfb screens
+        Assert.Equal(104, screens[0].Scale); // Xvfb reports 100 dots per inch
+        Assert.Equal(screens.Select(s => s.Id).Distinct(), MonitorCatalog.Detect().Select(s => s.Id));
     }
 }

@@ -2,62 +2,195 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Web.WebView2.WinForms;
 using VelmeVel.Player;
 
 namespace VelmeVel.Tests;
 
-/// <summary>The player's engine against the website stand-in, as the setup page's pair action drives it.</summary>
+/// <summary>The player's engine and setup window against the website stand-in, on the Xvfb screens.</summary>
 public class WebsiteTests : StoreTest
 {
-    [Fact]
-    public void PairsSyncsDownloadsMediaAndUnpairsOn401()
+    readonly string data, origin;
+    readonly PhysicalScreen[] screens = MonitorCatalog.Detect().ToArray();
+    Process? website;
+    PlayerEngine? engine;
+
+    public WebsiteTests()
     {
-        var data = Path.Combine(Root, "site");
+        data = Path.Combine(Root, "site");
         foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/website/sample"), "*", SearchOption.AllDirectories))
         {
             var target = Path.Combine(data, file.Substring(file.IndexOf("sample") + 7));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!); File.Copy(file, target);
         }
-        var screen = MonitorCatalog.Detect().First();
-        File.WriteAllText(Path.Combine(data, "layout.json"), Json.Write(new Layout { KeepScreensAwake = false, Startup = false,
-            Assignments = [new() { Id = "lobby-window", DisplayId = "lobby", Mode = "window", ScreenIds = [screen.Id], Geometry = new() { Width = 640, Height = 360 } }] }));
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-        var origin = "http://127.0.0.1:" + port;
-        using var website = Process.Start(new ProcessStartInfo("mono", $"VelmeVelWebsite.exe --urls {origin} --data \"{data}\"") { WorkingDirectory = AppContext.BaseDirectory, UseShellExecute = false })!;
-        LocalStore.HeadlessTest = true;
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); origin = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+    }
+
+    void Write(string name, object value) => File.WriteAllText(Path.Combine(data, name), Json.Write(value));
+    static Layout Layout(params Assignment[] assignments) => new() { KeepScreensAwake = false, Startup = false, Assignments = [.. assignments] };
+    Assignment Lobby(string id = "lobby", string mode = "window") => new() { Id = id, DisplayId = "lobby", Mode = mode, ScreenIds = [screens[0].Id], Geometry = new() { Width = 640, Height = 360 } };
+    static string[] Playing() => Application.OpenForms.OfType<PlayerWindow>().Where(w => w.Visible).Select(w => w.Assignment.Id).Distinct().ToArray();
+    static async Task Until(Func<bool> done, string what)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(30); !done(); await Task.Delay(100))
+            if (DateTime.UtcNow > end) throw new TimeoutException(what);
+    }
+
+    /// <summary>Starts the website stand-in, then runs the steps in the host form's message loop, as the player's forms run.</summary>
+    void AgainstWebsite(Func<Task> steps, Form? host = null)
+    {
+        website = Process.Start(new ProcessStartInfo("mono", $"VelmeVelWebsite.exe --urls {origin} --data \"{data}\"") { WorkingDirectory = AppContext.BaseDirectory, UseShellExecute = false })!;
         string? failure = null;
-        using var host = new Form { Opacity = 0, ShowInTaskbar = false };
+        host ??= new Form { Opacity = 0, ShowInTaskbar = false };
         host.Shown += async (_, _) =>
         {
-            PlayerEngine? engine = null;
-            try
-            {
-                await Task.Delay(1500);
-                engine = new PlayerEngine(new SavedState());
-                await engine.Start();
-                var wrong = await Record.ExceptionAsync(() => engine.Pair(origin, "WRONG"));
-                Assert.StartsWith("This pairing code is not valid", wrong.Message);
-                Assert.Equal("", engine.Saved.Secret);
-                await engine.Pair(origin, "PAIR-1234");
-                Assert.Equal("pc-1", engine.Saved.Id);
-                Assert.True(engine.HasReadyWindows, engine.Message);
-                await engine.PollNow();
-                using (var reported = JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "reported.json"))))
-                    Assert.Equal(1, reported.RootElement.GetProperty("appliedRevision").GetInt32());
-                Assert.Equal(1, LocalStore.Load().Revision);
-                Assert.True(File.Exists(Path.Combine(Root, "shell", "media", "logo.png")));
-                Assert.True(File.Exists(Path.Combine(Root, "plan-lobby.json")));
-                File.Delete(Path.Combine(data, "computers.json"));
-                await engine.PollNow();
-                Assert.Equal("This Player Computer has been unpaired. Pair it again to continue.", engine.Message);
-                Assert.Equal("", LocalStore.Load().Secret);
-            }
+            try { await Task.Delay(1500); await steps(); }
             catch (Exception e) { failure = e.ToString(); }
-            finally { engine?.Dispose(); host.Close(); }
+            finally { engine?.Dispose(); Application.ExitThread(); }
         };
-        Application.Run(host);
-        website.Kill();
-        LocalStore.HeadlessTest = false;
-        Assert.Null(failure);
+        try { Application.Run(host); }
+        finally { host.Dispose(); if (!website.HasExited) website.Kill(); }
+        Assert.True(failure is null, failure);
+    }
+    async Task Pair(Layout layout)
+    {
+        Write("layout.json", layout);
+        engine = new PlayerEngine(new SavedState());
+        await engine.Start();
+        await engine.Pair(origin, "PAIR-1234");
+    }
+
+    [Fact]
+    public void PairsSyncsDownloadsMediaAndUnpairsOn401() => AgainstWebsite(async () =>
+    {
+        Write("layout.json", Layout(Lobby()));
+        engine = new PlayerEngine(new SavedState());
+        await engine.Start();
+        var wrong = await Record.ExceptionAsync(() => engine.Pair(origin, "WRONG"));
+        Assert.StartsWith("This pairing code is not valid", wrong.Message);
+        Assert.Equal("", engine.Saved.Secret);
+        await engine.Pair(origin, "PAIR-1234");
+        Assert.Equal("pc-1", engine.Saved.Id);
+        Assert.True(engine.HasReadyWindows, engine.Message);
+        await engine.PollNow();
+        using (var reported = JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "reported.json"))))
+            Assert.Equal(1, reported.RootElement.GetProperty("appliedRevision").GetInt32());
+        Assert.Equal(1, LocalStore.Load().Revision);
+        Assert.True(File.Exists(Path.Combine(Root, "shell", "media", "logo.png")));
+        Assert.True(File.Exists(Path.Combine(Root, "plan-lobby.json")));
+        File.Delete(Path.Combine(data, "computers.json"));
+        await engine.PollNow();
+        Assert.Equal("This Player Computer has been unpaired. Pair it again to continue.", engine.Message);
+        Assert.Equal("", LocalStore.Load().Secret);
+    });
+
+    [Fact]
+    public void AppliesWindowBorderlessAndFullscreenAndRepeatsOnEveryScreen() => AgainstWebsite(async () =>
+    {
+        Assert.True(screens.Length > 1, "run under two Xvfb screens (test.sh)");
+        var borderless = Lobby("borderless", "borderless"); borderless.Geometry = new() { X = 30, Y = 40, Width = 480, Height = 270 };
+        var fullscreen = Lobby("fullscreen", "fullscreen"); fullscreen.ScreenIds = [screens[1].Id];
+        await Pair(Layout(Lobby("window"), borderless, fullscreen));
+        var windows = Application.OpenForms.OfType<PlayerWindow>().ToLookup(w => w.Assignment.Id);
+        Assert.True(windows.Count == 3, engine!.Message);
+        Assert.Equal(FormBorderStyle.Sizable, windows["window"].Single().FormBorderStyle);
+        Assert.Equal(FormBorderStyle.None, windows["borderless"].Single().FormBorderStyle);
+        Assert.Equal(new Rectangle(30, 40, 480, 270), windows["borderless"].Single().Bounds);
+        Assert.Equal(screens[1].Bounds, windows["fullscreen"].Single().Bounds);
+        var repeat = Lobby("repeat"); repeat.GroupMode = "repeat"; repeat.ScreenIds = [.. screens.Select(s => s.Id)];
+        Write("layout.json", Layout(repeat));
+        await engine.PollNow();
+        Assert.Equal(screens.Select(s => s.Id), Application.OpenForms.OfType<PlayerWindow>().Select(w => w.ScreenId));
+    });
+
+    [Fact]
+    public void IgnoresStaleRevisionAndPlaysOfflineFromCache() => AgainstWebsite(async () =>
+    {
+        await Pair(Layout(Lobby()));
+        var path = Path.Combine(data, "revision.json");
+        var revision = JsonNode.Parse(File.ReadAllText(path))!; revision["revision"] = 0; File.WriteAllText(path, revision.ToJsonString());
+        await engine!.PollNow();
+        Assert.Equal("Older remote revision ignored; waiting for current settings", engine.Message);
+        Assert.Equal(1, LocalStore.Load().Revision);
+        website!.Kill(); website.WaitForExit();
+        engine.Dispose();
+        engine = new PlayerEngine(LocalStore.Load());
+        await engine.Start();
+        Assert.True(engine.HasVisibleWindows, engine.Message);
+        Assert.StartsWith("Disconnected", Diagnostics.NetworkStatus);
+    });
+
+    [Fact]
+    public void PostsEventsAndFollowsIdentifyAndPlaybackControls() => AgainstWebsite(async () =>
+    {
+        await Pair(Layout(Lobby()));
+        await Task.Delay(7000); // the plan's first item (6 s) has played
+        Write("command.json", new { id = "c1", action = "identify", seconds = 30 });
+        Write("controls.json", new[] { new { id = "k1", displayId = "lobby", action = "pause" } });
+        await engine!.PollNow();
+        Assert.Contains("\"itemId\":\"welcome\"", File.ReadAllText(Path.Combine(data, "events", "lobby.jsonl")));
+        Assert.True(MonitorCatalog.Identifying);
+        await Until(() => Json.Write(engine.WindowStatus()).Contains("\"state\":\"paused\""), "paused");
+        Write("command.json", new { id = "c2", action = "identify-stop" });
+        Write("controls.json", new[] { new { id = "k2", displayId = "lobby", action = "resume" } });
+        await engine.PollNow();
+        Assert.False(MonitorCatalog.Identifying);
+        await Until(() => Json.Write(engine.WindowStatus()).Contains("\"state\":\"playing\""), "resumed");
+    });
+
+    [Fact]
+    public void CandidateLayoutRevertsWhenItExpires() => AgainstWebsite(async () =>
+    {
+        await Pair(Layout(Lobby()));
+        Write("candidate.json", new { id = "try-1", expires = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 8000, config = Layout(Lobby("trial", "borderless")) });
+        await engine!.PollNow();
+        Assert.Equal("try-1", engine.TestId);
+        Assert.Equal(["trial"], Playing());
+        await Task.Delay(8000);
+        await engine.PollNow();
+        Assert.Equal("", engine.TestId);
+        Assert.Equal(["lobby"], Playing());
+        Assert.Equal("lobby", Assert.Single(LocalStore.Load().Config.Assignments).Id);
+    });
+
+    [Fact]
+    public void BackgroundStartHidesSetupOncePlayingAndExitAsksFirst()
+    {
+        var layout = Layout(Lobby()); layout.Assignments[0].AlwaysOnTop = true;
+        Write("layout.json", layout);
+        Write("computers.json", new Dictionary<string, object> { ["test-secret"] = new { id = "pc-1", name = "Player Computer 1", code = "PAIR-1234" } });
+        LocalStore.Save(new SavedState { Origin = origin, Secret = "test-secret", Id = "pc-1", Config = layout });
+        var answers = new Queue<DialogResult>([DialogResult.Cancel, DialogResult.Yes]);
+        var belowPrompt = new List<bool>();
+        using var prompts = new System.Windows.Forms.Timer { Interval = 100 };
+        prompts.Tick += (_, _) =>
+        {
+            var prompt = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Name == "exit-confirmation" && f.Visible);
+            if (prompt is null || answers.Count == 0) return;
+            belowPrompt.Add(prompt.TopMost && !Application.OpenForms.OfType<PlayerWindow>().Any(w => w.TopMost));
+            prompt.Controls.OfType<Button>().Single(b => b.DialogResult == answers.Peek()).PerformClick(); answers.Dequeue();
+        };
+        prompts.Start();
+        var form = new ManagerForm(true);
+        AgainstWebsite(async () =>
+        {
+            await Until(() => !form.Visible, "setup window hidden once playback shows");
+            Assert.Equal(["lobby"], Playing());
+            var view = form.Controls.OfType<WebView2>().Single();
+            await Until(() => view.CoreWebView2 != null, "setup page");
+            var page = view.CoreWebView2;
+            while (await page.ExecuteScriptAsync("document.readyState") != "\"complete\"") await Task.Delay(100);
+            const string exit = "document.querySelector('[data-action=exit]').click()";
+            await page.ExecuteScriptAsync(exit);
+            await Until(() => answers.Count == 1, "exit prompt answered Cancel");
+            await Task.Delay(500);
+            Assert.True(Application.OpenForms.OfType<PlayerWindow>().Single().TopMost);
+            await page.ExecuteScriptAsync(exit);
+            await Until(() => form.IsDisposed, "player exited");
+        }, form);
+        Assert.Equal([true, true], belowPrompt);
+        Assert.Empty(Playing());
+        Assert.True(File.Exists(Path.Combine(Root, "intentional-stop")));
     }
 }
