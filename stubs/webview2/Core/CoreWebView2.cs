@@ -125,7 +125,9 @@ public class CoreWebView2Environment
             "--autoplay-policy=no-user-gesture-required", "--remote-debugging-port=0", "--remote-allow-origins=*", $"\"--user-data-dir={folder}\"", "about:blank"))
         { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
         browser.ErrorDataReceived += (_, _) => { }; browser.BeginErrorReadLine(); browser.OutputDataReceived += (_, _) => { }; browser.BeginOutputReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { browser.Kill(); } catch { } };
+        // The browser ends with its host: the process, or the AppDomain that a test runner unloads.
+        EventHandler stop = (_, _) => { try { browser.Kill(); } catch { } };
+        AppDomain.CurrentDomain.ProcessExit += stop; AppDomain.CurrentDomain.DomainUnload += stop;
         var end = DateTime.UtcNow.AddSeconds(30);
         string[] lines = [];
         while ((lines = File.Exists(portFile) ? File.ReadAllLines(portFile) : []).Length < 2)
