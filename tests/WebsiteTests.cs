@@ -86,14 +86,16 @@ public class WebsiteTests : StoreTest
     });
 
     [Fact]
-    public void AppliesWindowBorderlessAndFullscreenAndRepeatsOnEveryScreen() => AgainstWebsite(async () =>
+    public void AppliesWindowBorderlessFullscreenAndWebpageAndRepeatsOnEveryScreen() => AgainstWebsite(async () =>
     {
         Assert.True(screens.Length > 1, "run under two Xvfb screens (test.sh)");
         var borderless = Lobby("borderless", "borderless"); borderless.Geometry = new() { X = 30, Y = 40, Width = 480, Height = 270 };
         var fullscreen = Lobby("fullscreen", "fullscreen"); fullscreen.ScreenIds = [screens[1].Id];
-        await Pair(Layout(Lobby("window"), borderless, fullscreen));
+        var cctv = Lobby("cctv"); cctv.DisplayId = ""; cctv.ExternalUrl = origin + "/api/windows/setup";
+        await Pair(Layout(Lobby("window"), borderless, fullscreen, cctv));
         var windows = Application.OpenForms.OfType<PlayerWindow>().ToLookup(w => w.Assignment.Id);
-        Assert.True(windows.Count == 3, engine!.Message);
+        Assert.True(windows.Count == 4, engine!.Message);
+        Assert.Equal("playing", windows["cctv"].Single().State);
         Assert.Equal(FormBorderStyle.Sizable, windows["window"].Single().FormBorderStyle);
         Assert.Equal(FormBorderStyle.None, windows["borderless"].Single().FormBorderStyle);
         Assert.Equal(new Rectangle(30, 40, 480, 270), windows["borderless"].Single().Bounds);
