@@ -37,4 +37,46 @@ public class InstallerTests : IDisposable
         File.Delete(Path.Combine(target, "shell", "renderer.html"));
         Assert.Equal("The package is incomplete: shell/renderer.html", Assert.Throws<IOException>(() => Package.ValidateFolder(target)).Message);
     }
+
+    /// <summary>Package.Install run from a copy of the installer whose embedded player.zip has been changed.</summary>
+    static Task<string?> InstallChanged(string target, Action<ZipArchive> change)
+    {
+        using var payload = new MemoryStream();
+        typeof(Package).Assembly.GetManifestResourceStream("player.zip")!.CopyTo(payload);
+        using (var zip = new ZipArchive(payload, ZipArchiveMode.Update, true)) change(zip);
+        using var installer = Mono.Cecil.AssemblyDefinition.ReadAssembly(typeof(Package).Assembly.Location);
+        var resources = installer.MainModule.Resources;
+        resources.Remove(resources.Single(r => r.Name == "player.zip"));
+        resources.Add(new Mono.Cecil.EmbeddedResource("player.zip", Mono.Cecil.ManifestResourceAttributes.Public, payload.ToArray()));
+        using var changed = new MemoryStream(); installer.Write(changed);
+        var install = Assembly.Load(changed.ToArray()).GetType(typeof(Package).FullName)!.GetMethod(nameof(Package.Install))!;
+        return (Task<string?>)install.Invoke(null, [target, null])!;
+    }
+    static void Add(ZipArchive zip, string name, string text) { using var writer = new StreamWriter(zip.CreateEntry(name).Open()); writer.Write(text); }
+
+    [Fact]
+    public async Task RefusesAnEntryOutsideTheStagingFolder()
+    {
+        var target = Path.Combine(root, "Player");
+        var error = await Assert.ThrowsAsync<IOException>(() => InstallChanged(target, zip => Add(zip, "../escape.txt", "outside")));
+        Assert.Equal("Invalid package entry", error.Message);
+        Assert.False(File.Exists(Path.Combine(root, "escape.txt")));
+        Assert.False(Directory.Exists(target));
+    }
+
+    [Fact]
+    public async Task StagedPlayerFailingItsSelfTestLeavesTheInstallationAsItWas()
+    {
+        var target = Path.Combine(root, "Player");
+        await Package.Install(target);
+        File.WriteAllText(Path.Combine(target, "marker.txt"), "installed");
+        var error = await Assert.ThrowsAsync<IOException>(() => InstallChanged(target, zip =>
+        {
+            zip.GetEntry("Microsoft.Web.WebView2.Core.dll")!.Delete();
+            Add(zip, "Microsoft.Web.WebView2.Core.dll", "not an assembly");
+        }));
+        Assert.StartsWith("The packaged Player cannot run", error.Message);
+        Assert.True(File.Exists(Path.Combine(target, "marker.txt")));
+        Assert.Empty(Directory.GetDirectories(root, "Player.previous-*"));
+    }
 }
