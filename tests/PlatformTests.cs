@@ -39,4 +39,22 @@ public class PlatformTests
         Assert.Equal(104, screens[0].Scale); // Xvfb reports 100 dots per inch
         Assert.Equal(screens.Select(s => s.Id).Distinct(), MonitorCatalog.Detect().Select(s => s.Id));
     }
+
+    [Fact]
+    public void StartupRegistrationFollowsTheSettingAndLegacyEntriesWaitForAVerifiedRestart()
+    {
+        var name = @"Software\VelmeVel-tests-" + Guid.NewGuid().ToString("N");
+        using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(name)!)
+        {
+            Startup.WriteRegistration(key, true, "/opt/VelmeVelPlayer/VelmeVelPlayer.exe");
+            Assert.Equal("\"/opt/VelmeVelPlayer/VelmeVelPlayer.exe\" --background", key.GetValue("VelmeVelPlayer"));
+            Startup.WriteRegistration(key, false, "");
+            Assert.Null(key.GetValue("VelmeVelPlayer"));
+        }
+        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(name);
+        Assert.Equal("First restart Windows and confirm the new player restores all screens.",
+            Assert.Throws<Exception>(() => Startup.DisableLegacy("old.lnk", new SavedState { RestartVerifiedBoot = "199901010000" })).Message);
+        Assert.Equal("Select an existing startup entry",
+            Assert.Throws<Exception>(() => Startup.DisableLegacy(Path.Combine(Path.GetTempPath(), "old.lnk"), new SavedState { RestartVerifiedBoot = LocalStore.BootId })).Message);
+    }
 }

@@ -1,7 +1,8 @@
 /*
  * What net48, Polyfill and Mono's WinForms lack for this code, as C# 14 extension members:
- * Environment.TickCount64, a case-insensitive string.Replace, Application.SetHighDpiMode and
- * Control.DeviceDpi (read from the screen's Graphics, since Mono's Control has no DeviceDpi).
+ * Environment.TickCount64 and ProcessPath (the exe, not mono), a case-insensitive string.Replace,
+ * Application.SetHighDpiMode and Control.DeviceDpi (read from the screen's Graphics, since Mono's
+ * Control has no DeviceDpi).
  */
 global using static VelmeVel.Player.Compat;
 using System.Text;
@@ -16,6 +17,8 @@ public static class Compat
     extension(Environment)
     {
         public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+        // Polyfill's ProcessPath names mono under Mono; the program, as Windows names it, is the exe.
+        public static string? ProcessPath => System.Reflection.Assembly.GetEntryAssembly()?.Location;
     }
     extension(Application)
     {

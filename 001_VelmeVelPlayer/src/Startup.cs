@@ -24,7 +24,8 @@ public static class Startup {
   /// DeleteValue with false does not throw when the value is already absent.
   /// </summary>
   internal static void WriteRegistration(RegistryKey key,bool enabled,string executable){ if(enabled)key.SetValue(Name,$"\"{executable}\" --background");else key.DeleteValue(Name,false); }
-  public static string Folder=>Environment.GetFolderPath(Environment.SpecialFolder.Startup);
+  // Mono names no Startup folder (""): the sign-in folder there is the desktop's autostart folder.
+  public static string Folder=>Environment.GetFolderPath(Environment.SpecialFolder.Startup) is {Length:>0} folder?folder:Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"autostart");
   /// <summary>
   /// Extensions are compared in lower case, so .LNK matches. A missing folder gives an empty array.
   /// </summary>
