@@ -65,6 +65,27 @@ public class StateTests : StoreTest
         Assert.Equal(0, StorageWriter.Run(Root));
         Assert.Equal(11, LocalStore.Load().Revision);
     }
+
+    [Fact]
+    public void OnePlayerPerUserAndTheUpdateStopSignalEndsIt()
+    {
+        int? second = null;
+        var installer = new Thread(() =>
+        {
+            // As the installer does, within this process (Mono keeps named handles to one process).
+            EventWaitHandle? stop = null;
+            SpinWait.SpinUntil(() => EventWaitHandle.TryOpenExisting("Local\\VelmeVelPlayer-UpdateStop-" + Environment.UserName, out stop), 30000);
+            var again = Task.Run(() => Program.Main([]));
+            if (again.Wait(10000)) second = again.Result;
+            Thread.Sleep(5000);
+            stop?.Set();
+        });
+        installer.Start();
+        Assert.Equal(0, Program.Main([]));
+        installer.Join();
+        Assert.Equal(0, second);
+        Assert.Equal("installer update", File.ReadAllText(Path.Combine(Root, "intentional-stop")));
+    }
 }
 
 public class LayoutRulesTests

@@ -49,6 +49,9 @@ public class WebsiteTests : StoreTest
             catch (Exception e) { failure = e.ToString(); }
             finally { engine?.Dispose(); Application.ExitThread(); }
         };
+        using var limit = new System.Windows.Forms.Timer { Interval = 120000 };
+        limit.Tick += (_, _) => { failure ??= "timed out"; Application.ExitThread(); };
+        limit.Start();
         try { Application.Run(host); }
         finally { host.Dispose(); if (!website.HasExited) website.Kill(); }
         Assert.True(failure is null, failure);

@@ -12,7 +12,7 @@ public static class Program
 {
     public static Action? OpenManager;
     [STAThread]
-    static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         var flag = args.FirstOrDefault() ?? "";
         switch (flag)
