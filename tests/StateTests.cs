@@ -77,7 +77,6 @@ public class StateTests : StoreTest
             SpinWait.SpinUntil(() => EventWaitHandle.TryOpenExisting("Local\\VelmeVelPlayer-UpdateStop-" + Environment.UserName, out stop), 30000);
             var again = Task.Run(() => Program.Main([]));
             if (again.Wait(10000)) second = again.Result;
-            Thread.Sleep(5000);
             stop?.Set();
         });
         installer.Start();
