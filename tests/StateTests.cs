@@ -77,6 +77,9 @@ public class StateTests : StoreTest
             SpinWait.SpinUntil(() => EventWaitHandle.TryOpenExisting("Local\\VelmeVelPlayer-UpdateStop-" + Environment.UserName, out stop), 30000);
             var again = Task.Run(() => Program.Main([]));
             if (again.Wait(10000)) second = again.Result;
+            // The player's window exists before the installer signals it.
+            SpinWait.SpinUntil(() => Application.OpenForms.OfType<ManagerForm>().Any(f => f.IsHandleCreated), 30000);
+            Thread.Sleep(3000);
             stop?.Set();
         });
         installer.Start();

@@ -38,9 +38,7 @@ public static class Program
         using var form = new ManagerForm(flag == "--background");
         OpenManager = form.OpenSetup;
         using var updateStop = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\VelmeVelPlayer-UpdateStop-" + Environment.UserName);
-        // Posted to the form's thread, whose queue Application.Run pumps once it starts.
-        var ui = SynchronizationContext.Current!;
-        ThreadPool.RegisterWaitForSingleObject(updateStop, (_, _) => { if (!form.IsDisposed) ui.Post(_ => form.StopForUpdate(), null); }, null, -1, true);
+        ThreadPool.RegisterWaitForSingleObject(updateStop, (_, _) => form.BeginInvoke(form.StopForUpdate), null, -1, true);
         Application.Run(form);
         return 0;
     }
