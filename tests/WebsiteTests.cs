@@ -47,7 +47,8 @@ public class WebsiteTests : StoreTest
         {
             try { await Task.Delay(1500); await steps(); }
             catch (Exception e) { failure = e.ToString(); }
-            finally { engine?.Dispose(); Application.ExitThread(); }
+            // A host that closed itself has ended its loop; a later test's loop on this thread must not end.
+            finally { engine?.Dispose(); if (!host.IsDisposed) Application.ExitThread(); }
         };
         using var limit = new System.Windows.Forms.Timer { Interval = 120000 };
         limit.Tick += (_, _) => { failure ??= "timed out"; Application.ExitThread(); };
