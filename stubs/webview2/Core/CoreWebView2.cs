@@ -122,9 +122,8 @@ public class CoreWebView2Environment
         File.Delete(portFile);
         var browser = Process.Start(new ProcessStartInfo(Chromium()!, string.Join(" ", "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking",
             "--disable-component-update", "--disable-sync", "--disable-background-timer-throttling", "--disable-renderer-backgrounding", "--disable-backgrounding-occluded-windows",
-            "--autoplay-policy=no-user-gesture-required", "--remote-debugging-port=0", "--remote-allow-origins=*", $"\"--user-data-dir={folder}\"", "about:blank"))
-        { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
-        browser.ErrorDataReceived += (_, _) => { }; browser.BeginErrorReadLine(); browser.OutputDataReceived += (_, _) => { }; browser.BeginOutputReadLine();
+            "--autoplay-policy=no-user-gesture-required", "--log-level=3", "--remote-debugging-port=0", "--remote-allow-origins=*", $"\"--user-data-dir={folder}\"", "about:blank"))
+        { UseShellExecute = false })!; // its output is the host's: reading it would hold two pool threads per browser
         // The browser ends with its host: the process, or the AppDomain that a test runner unloads.
         EventHandler stop = (_, _) => { try { browser.Kill(); } catch { } };
         AppDomain.CurrentDomain.ProcessExit += stop; AppDomain.CurrentDomain.DomainUnload += stop;
