@@ -244,8 +244,9 @@ public class CoreWebView2
                 break;
             case "Inspector.targetCrashed": Failed(CoreWebView2ProcessFailedKind.RenderProcessExited); break;
             case "Page.screencastFrame":
-                _ = Send("Page.screencastFrameAck", new { sessionId = p.GetProperty("sessionId").GetInt32() });
+                // Acknowledged once handled: Chromium sends the next frame only then, so frames never queue up.
                 Frame?.Invoke(Convert.FromBase64String(p.GetProperty("data").GetString()!));
+                _ = Send("Page.screencastFrameAck", new { sessionId = p.GetProperty("sessionId").GetInt32() });
                 break;
         }
     }
