@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
+using System.Xml.Linq;
 using VelmeVel.Installer;
 
 namespace VelmeVel.Tests;
@@ -79,4 +81,37 @@ public class InstallerTests : IDisposable
         Assert.True(File.Exists(Path.Combine(target, "marker.txt")));
         Assert.Empty(Directory.GetDirectories(root, "Player.previous-*"));
     }
+
+    /// <summary>The install window run as its own process in a new HOME, its button pressed with xdotool.</summary>
+    [Fact]
+    public void InstallWindowRegistersAndStartsTheInstalledPlayer()
+    {
+        var home = Directory.CreateDirectory(Path.Combine(root, "home")).FullName;
+        var start = new ProcessStartInfo("mono", "VelmeVelInstaller.exe") { WorkingDirectory = AppContext.BaseDirectory, UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = home;
+        using var installer = Process.Start(start)!;
+        try
+        {
+            // Enter presses the window's AcceptButton, "Install & continue".
+            using (var press = Process.Start("xdotool", "search --sync --name \"Install Player\" windowfocus --sync key Return")!) press.WaitForExit();
+            Assert.True(installer.WaitForExit(120000));
+            var target = Path.Combine(home, ".local/share/Programs/VelmeVelPlayer");
+            var exe = Path.Combine(target, "VelmeVelPlayer.exe");
+            Assert.Equal($"\"{exe}\" --background", Value(home, "run", "VelmeVelPlayer"));
+            Assert.Equal("VelmeVel Player", Value(home, "uninstall/velmevelplayer", "DisplayName"));
+            Assert.Equal(target, Value(home, "uninstall/velmevelplayer", "InstallLocation"));
+            Assert.EndsWith($"-File \"{target}/uninstall.ps1\"", Value(home, "uninstall/velmevelplayer", "UninstallString"));
+            Assert.EndsWith("installed-player-running", File.ReadAllLines(Path.Combine(home, ".local/share/VelmeVel/Player/logs/installer.log")).Last());
+            Assert.Contains(Running(home).Values, command => command.Contains(exe));
+        }
+        finally { if (!installer.HasExited) installer.Kill(); foreach (var id in Running(home).Keys) try { Process.GetProcessById(id).Kill(); } catch { } }
+    }
+    /// <summary>A value as Mono's registry keeps it under HOME/.mono.</summary>
+    static string? Value(string home, string key, string name) =>
+        XDocument.Load(Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion", key, "values.xml"))
+            .Root!.Elements("value").FirstOrDefault(v => (string?)v.Attribute("name") == name)?.Value;
+    /// <summary>The processes whose command line names a path under home (the player and its browsers), by id.</summary>
+    static Dictionary<int, string> Running(string home) => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(d => d.All(char.IsDigit))
+        .Select(d => { try { return (id: int.Parse(d), command: File.ReadAllText($"/proc/{d}/cmdline").Replace('\0', ' ')); } catch { return (id: 0, command: ""); } })
+        .Where(p => p.command.Contains(home)).ToDictionary(p => p.id, p => p.command);
 }

@@ -75,7 +75,8 @@ public sealed class InstallForm:Form{
 
  internal static void InstallShortcuts(string exe,IEnumerable<string> folders)
  {
-  var shellType=Type.GetTypeFromProgID("WScript.Shell");
+  // Port: Mono has no COM and throws NotImplementedException where Windows returns null.
+  Type? shellType;try{shellType=Type.GetTypeFromProgID("WScript.Shell");}catch(NotImplementedException){shellType=null;}
   // If WScript.Shell is not available, no shortcuts are created and the install still carries on.
   if(shellType==null) return;
   dynamic shell=Activator.CreateInstance(shellType);
