@@ -83,7 +83,7 @@ public class StateTests : StoreTest
             stop?.Set();
         });
         installer.Start();
-        Assert.Equal(0, Program.Main([]));
+        UiThread.Run(() => Assert.Equal(0, Program.Main([])));
         installer.Join();
         Assert.Equal(0, second);
         Assert.Equal("installer update", File.ReadAllText(Path.Combine(Root, "intentional-stop")));

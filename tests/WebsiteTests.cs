@@ -24,7 +24,15 @@ public class WebsiteTests : StoreTest
             var target = Path.Combine(data, file.Substring(file.IndexOf("sample") + 7));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!); File.Copy(file, target);
         }
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); origin = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        origin = Loopback();
+    }
+    static string Loopback() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); try { return "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); } }
+    /// <summary>A CCTV camera's webpage on this machine: every request answers 200.</summary>
+    static HttpListener Camera(string url)
+    {
+        var camera = new HttpListener(); camera.Prefixes.Add(url + "/"); camera.Start();
+        _ = Task.Run(async () => { while (camera.IsListening) (await camera.GetContextAsync()).Response.Close(); });
+        return camera;
     }
 
     void Write(string name, object value) => File.WriteAllText(Path.Combine(data, name), Json.Write(value));
@@ -38,7 +46,7 @@ public class WebsiteTests : StoreTest
     }
 
     /// <summary>Starts the website stand-in, then runs the steps in the host form's message loop, as the player's forms run.</summary>
-    void AgainstWebsite(Func<Task> steps, Form? host = null)
+    void AgainstWebsite(Func<Task> steps, Form? host = null) => UiThread.Run(() =>
     {
         website = Process.Start(new ProcessStartInfo("mono", $"VelmeVelWebsite.exe --urls {origin} --data \"{data}\"") { WorkingDirectory = AppContext.BaseDirectory, UseShellExecute = false })!;
         string? failure = null;
@@ -56,7 +64,7 @@ public class WebsiteTests : StoreTest
         try { Application.Run(host); }
         finally { host.Dispose(); if (!website.HasExited) website.Kill(); }
         Assert.True(failure is null, failure);
-    }
+    });
     async Task Pair(Layout layout)
     {
         Write("layout.json", layout);
@@ -95,7 +103,8 @@ public class WebsiteTests : StoreTest
         Assert.True(screens.Length > 1, "run under two Xvfb screens (test.sh)");
         var borderless = Lobby("borderless", "borderless"); borderless.Geometry = new() { X = 30, Y = 40, Width = 480, Height = 270 };
         var fullscreen = Lobby("fullscreen", "fullscreen"); fullscreen.ScreenIds = [screens[1].Id];
-        var cctv = Lobby("cctv"); cctv.DisplayId = ""; cctv.ExternalUrl = origin + "/api/windows/setup";
+        var cctv = Lobby("cctv"); cctv.DisplayId = ""; cctv.ExternalUrl = Loopback() + "/camera";
+        using var camera = Camera(cctv.ExternalUrl.Replace("/camera", ""));
         await Pair(Layout(Lobby("window"), borderless, fullscreen, cctv));
         var windows = Application.OpenForms.OfType<PlayerWindow>().ToLookup(w => w.Assignment.Id);
         Assert.True(windows.Count == 4, engine!.Message);
@@ -108,6 +117,35 @@ public class WebsiteTests : StoreTest
         Write("layout.json", Layout(repeat));
         await engine.PollNow();
         Assert.Equal(screens.Select(s => s.Id), Application.OpenForms.OfType<PlayerWindow>().Select(w => w.ScreenId));
+    });
+
+    [Fact]
+    public void WebpageAnsweringAnHttpErrorIsUnavailableAndThePreviousSetupStays() => AgainstWebsite(async () =>
+    {
+        await Pair(Layout(Lobby()));
+        var cctv = Lobby("cctv"); cctv.DisplayId = ""; cctv.ExternalUrl = origin + "/api/windows/setup"; // 401 without the computer's secret
+        Write("layout.json", Layout(cctv));
+        var poll = engine!.PollNow();
+        await Until(() => Application.OpenForms.OfType<PlayerWindow>().Any(w => w.Assignment.Id == "cctv" && w.State == "webpage unavailable"), "webpage unavailable");
+        await poll;
+        Assert.Equal("A display did not become ready. Previous setup has been preserved.", engine.Message);
+        Assert.Equal(["lobby"], Playing());
+    });
+
+    [Fact]
+    public void ScoreboardClockRunsOnAcrossSyncs() => AgainstWebsite(async () =>
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        Write("plans/lobby.json", new { validFrom = 0, validUntil = 4102444800000, content = new[] { new { id = "match", type = "scoreboard", duration = 60,
+            match = new { clock = new { running = true, resumeAt = now - 60000, offset = 600000 }, serverTime = now - 60000, savedWallAt = 0 } } } });
+        await Pair(Layout(Lobby()));
+        var page = Application.OpenForms.OfType<PlayerWindow>().Single().View.CoreWebView2;
+        async Task<double> Shown() => TimeSpan.Parse("0:" + JsonSerializer.Deserialize<string>(await page.ExecuteScriptAsync("document.querySelector('.sports-time').textContent"))).TotalSeconds;
+        var first = await Shown(); var between = Stopwatch.StartNew();
+        await Task.Delay(6000);
+        await engine!.PollNow(); await Task.Delay(500);
+        var second = await Shown();
+        Assert.InRange(second - first, between.Elapsed.TotalSeconds - 1.5, between.Elapsed.TotalSeconds + 1.5);
     });
 
     [Fact]
@@ -161,7 +199,7 @@ public class WebsiteTests : StoreTest
     });
 
     [Fact]
-    public void BackgroundStartHidesSetupOncePlayingAndExitAsksFirst()
+    public void BackgroundStartHidesSetupOncePlayingAndExitAsksFirst() => UiThread.Run(() =>
     {
         var layout = Layout(Lobby()); layout.Assignments[0].AlwaysOnTop = true;
         Write("layout.json", layout);
@@ -198,5 +236,5 @@ public class WebsiteTests : StoreTest
         Assert.Equal([true, true], belowPrompt);
         Assert.Empty(Playing());
         Assert.True(File.Exists(Path.Combine(Root, "intentional-stop")));
-    }
+    });
 }

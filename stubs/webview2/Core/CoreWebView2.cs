@@ -236,7 +236,7 @@ public class CoreWebView2
                 break;
             case "Page.loadEventFired":
                 if (navigationFailed) navigationFailed = false;
-                else OnUi(() => NavigationCompleted?.Invoke(this, new(true)));
+                else _ = Loaded();
                 break;
             case "Runtime.bindingCalled":
                 var source = url; var json = p.GetProperty("payload").GetString()!;
@@ -282,6 +282,13 @@ public class CoreWebView2
         catch { try { await Send("Fetch.failRequest", new { requestId = id, errorReason = "Failed" }); } catch { } }
     }
 
+    /// <summary>As WebView2 does, a main document that the server answered with an HTTP error (4xx, 5xx) is a failed navigation.</summary>
+    async Task Loaded()
+    {
+        var status = 0;
+        try { int.TryParse(await ExecuteScriptAsync("performance.getEntriesByType('navigation')[0]?.responseStatus ?? 0"), out status); } catch { }
+        OnUi(() => NavigationCompleted?.Invoke(this, new(status < 400)));
+    }
     public void Navigate(string uri) => _ = NavigateAsync(uri);
     async Task NavigateAsync(string uri)
     {
