@@ -28,9 +28,9 @@ public class WebsiteTests : StoreTest
     }
     static string Loopback() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); try { return "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); } }
     /// <summary>A CCTV camera's webpage on this machine: every request answers 200.</summary>
-    static HttpListener Camera(string url)
+    static HttpListener Camera()
     {
-        var camera = new HttpListener(); camera.Prefixes.Add(url + "/"); camera.Start();
+        var camera = new HttpListener(); camera.Prefixes.Add(Loopback() + "/"); camera.Start();
         _ = Task.Run(async () => { while (camera.IsListening) (await camera.GetContextAsync()).Response.Close(); });
         return camera;
     }
@@ -103,8 +103,8 @@ public class WebsiteTests : StoreTest
         Assert.True(screens.Length > 1, "run under two Xvfb screens (test.sh)");
         var borderless = Lobby("borderless", "borderless"); borderless.Geometry = new() { X = 30, Y = 40, Width = 480, Height = 270 };
         var fullscreen = Lobby("fullscreen", "fullscreen"); fullscreen.ScreenIds = [screens[1].Id];
-        var cctv = Lobby("cctv"); cctv.DisplayId = ""; cctv.ExternalUrl = Loopback() + "/camera";
-        using var camera = Camera(cctv.ExternalUrl.Replace("/camera", ""));
+        using var camera = Camera();
+        var cctv = Lobby("cctv"); cctv.DisplayId = ""; cctv.ExternalUrl = camera.Prefixes.Single() + "camera";
         await Pair(Layout(Lobby("window"), borderless, fullscreen, cctv));
         var windows = Application.OpenForms.OfType<PlayerWindow>().ToLookup(w => w.Assignment.Id);
         Assert.True(windows.Count == 4, engine!.Message);
