@@ -95,6 +95,10 @@ public class WebsiteTests : StoreTest
         await engine.PollNow();
         Assert.Equal("This Player Computer has been unpaired. Pair it again to continue.", engine.Message);
         Assert.Equal("", LocalStore.Load().Secret);
+        File.WriteAllText(Path.Combine(data, "layout.json"), "{"); // the first sync after pairing again fails
+        await engine.Pair(origin, "PAIR-1234");
+        await Task.Delay(16000); // a renderer recovery round
+        Assert.Empty(Playing());
     });
 
     [Fact]
@@ -176,11 +180,17 @@ public class WebsiteTests : StoreTest
         Assert.Contains("\"itemId\":\"welcome\"", File.ReadAllText(Path.Combine(data, "events", "lobby.jsonl")));
         Assert.True(MonitorCatalog.Identifying);
         await Until(() => Json.Write(engine.WindowStatus()).Contains("\"state\":\"paused\""), "paused");
+        await Task.Delay(4000);
+        Write("controls.json", new[] { new { id = "k3", displayId = "lobby", action = "stop" } });
+        await engine.PollNow();
         Write("command.json", new { id = "c2", action = "identify-stop" });
         Write("controls.json", new[] { new { id = "k2", displayId = "lobby", action = "resume" } });
         await engine.PollNow();
         Assert.False(MonitorCatalog.Identifying);
         await Until(() => Json.Write(engine.WindowStatus()).Contains("\"state\":\"playing\""), "resumed");
+        var shown = Application.OpenForms.OfType<PlayerWindow>().Single(); var item = shown.CurrentItem;
+        await Task.Delay(3000);
+        Assert.Equal(item, shown.CurrentItem); // the item's time stood still from the pause on, through the stop
     });
 
     [Fact]
@@ -206,10 +216,12 @@ public class WebsiteTests : StoreTest
         Write("computers.json", new Dictionary<string, object> { ["test-secret"] = new { id = "pc-1", name = "Player Computer 1", code = "PAIR-1234" } });
         LocalStore.Save(new SavedState { Origin = origin, Secret = "test-secret", Id = "pc-1", Config = layout });
         var answers = new Queue<DialogResult>([DialogResult.Cancel, DialogResult.Yes]);
-        var belowPrompt = new List<bool>();
+        var belowPrompt = new List<bool>(); var noticed = false;
         using var prompts = new System.Windows.Forms.Timer { Interval = 100 };
         prompts.Tick += (_, _) =>
         {
+            var notice = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Text == "Manage screens online" && f.Visible);
+            if (notice is not null) { noticed = true; notice.Controls.OfType<Button>().Single().PerformClick(); }
             var prompt = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Name == "exit-confirmation" && f.Visible);
             if (prompt is null || answers.Count == 0) return;
             belowPrompt.Add(prompt.TopMost && !Application.OpenForms.OfType<PlayerWindow>().Any(w => w.TopMost));
@@ -224,6 +236,9 @@ public class WebsiteTests : StoreTest
             var view = form.Controls.OfType<WebView2>().Single();
             await Until(() => view.CoreWebView2 != null, "setup page");
             var page = view.CoreWebView2;
+            var tray = (NotifyIcon)typeof(ManagerForm).GetField("tray", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
+            tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Manage screens online").PerformClick();
+            Assert.True(noticed); // an http origin is no website to open: told, and the player runs on
             while (await page.ExecuteScriptAsync("document.readyState") != "\"complete\"") await Task.Delay(100);
             const string exit = "document.querySelector('[data-action=exit]').click()";
             await page.ExecuteScriptAsync(exit);

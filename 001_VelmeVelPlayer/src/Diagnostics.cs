@@ -120,7 +120,8 @@ public static class Diagnostics
         var healthPath = Path.Combine(LocalStore.Root, "health.json");
         // Health is re-read through Cache, and any failure leaves the entry out.
         if (File.Exists(healthPath)) { try { Add("last-health.json", Json.Write(Cache(healthPath, () => new JsonElement()))); } catch { } }
-        Add("recovery.json", Json.Write(new { LocalStore.RecoveryStatus, LocalStore.ValidationResults, LastSync, LastPlayback, NetworkStatus, saved.SchemaVersion, client = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VelmeVelPlayer")?.GetValue("DisplayVersion") }));
+        using (var client = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VelmeVelPlayer"))
+            Add("recovery.json", Json.Write(new { LocalStore.RecoveryStatus, LocalStore.ValidationResults, LastSync, LastPlayback, NetworkStatus, saved.SchemaVersion, client = client?.GetValue("DisplayVersion") }));
         // If detection fails, only the exception type name is recorded.
         try { Add("screens.json", Json.Write(MonitorCatalog.Detect().Select(s => new { s.Id, s.X, s.Y, s.Width, s.Height, s.Scale, s.Primary, s.Stable }))); }
         catch (Exception error) { Add("screens.txt", error.GetType().Name); }

@@ -143,12 +143,12 @@ public sealed class PlaybackCoordinator:IDisposable
  {
   if(action is "pause" or "stop")
   {
-   paused=true;pausedAt=clock.ElapsedMilliseconds;
+   if(!paused)pausedAt=clock.ElapsedMilliseconds;paused=true;
    foreach(var window in windows){window.State=action=="stop"?"stopped":"paused";window.Send(new{type="control",action});}
   }
   else if(action is "resume" or "play")
   {
-   if(paused){var offset=clock.ElapsedMilliseconds-pausedAt;started+=offset;deadline+=offset;}
+   if(paused){var offset=clock.ElapsedMilliseconds-pausedAt;started+=offset;deadline+=offset;loadingSince+=offset;}
    paused=false;
    foreach(var window in windows){window.State="playing";window.Send(new{type="control",action});}
   }

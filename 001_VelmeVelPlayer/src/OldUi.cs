@@ -51,7 +51,7 @@ public sealed class ManagerForm : Form
         tray = new NotifyIcon { Icon = SystemIcons.Application, Text = "ZalvaLix", Visible = true };
         ContextMenuStrip menu = new();
         menu.Items.Add("Player status", null, (_, _) => Program.OpenManager?.Invoke());
-        menu.Items.Add("Manage screens online", null, (_, _) => OpenWebsite());
+        menu.Items.Add("Manage screens online", null, (_, _) => { try { OpenWebsite(); } catch (Exception e) { MessageBox.Show(this, e.Message, "Manage screens online"); } });
         menu.Items.Add("Export diagnostics", null, (_, _) => ExportDiagnostics());
         menu.Items.Add("Exit player", null, (_, _) => QuitWithConfirmation());
         tray.ContextMenuStrip = menu; tray.DoubleClick += (_, _) => Program.OpenManager?.Invoke();

@@ -125,7 +125,7 @@ public sealed class PlayerEngine : IDisposable
             Saved.Id = response.GetProperty("id").GetString()!;
             Saved.Name = response.GetProperty("name").GetString()!;
             Saved.Config = new(); Saved.Revision = 0; Saved.VerifiedBoot = ""; Saved.RestartVerifiedBoot = "";
-            activeKey = ""; TestId = ""; TestOk = false; candidateExpires = 0;
+            activeKey = ""; TestId = ""; TestOk = false; candidateExpires = 0; activeLayout = null;
             plans.Clear(); LocalStore.Save(Saved);
         }
         catch { Saved.Origin = previousOrigin; throw; }
@@ -161,7 +161,7 @@ public sealed class PlayerEngine : IDisposable
         if (!response.IsSuccessStatusCode)
         {
             try { throw new(JsonDocument.Parse(json).RootElement.GetProperty("error").GetString()); }
-            catch (JsonException) { throw new($"Could not connect to the organisation ({(int)response.StatusCode})"); }
+            catch (Exception e) when (e is JsonException or KeyNotFoundException) { throw new($"Could not connect to the organisation ({(int)response.StatusCode})"); }
         }
         return JsonDocument.Parse(json).RootElement.Clone();
     }
@@ -244,7 +244,7 @@ public sealed class PlayerEngine : IDisposable
                         await Request("events/" + Uri.EscapeDataString(batch.Key), new { events = sent.Select(e => e.Data) });
                         foreach (var sentEvent in sent) events.Remove(sentEvent);
                     }
-                    catch { }
+                    catch when (Saved.Secret != "") { }
                 }
             Diagnostics.WriteAtomic(Path.Combine(LocalStore.Root, "events.json"), Json.Write(events));
             poll.Interval = MonitorCatalog.Identifying ? 3000 :

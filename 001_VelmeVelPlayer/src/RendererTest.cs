@@ -92,9 +92,9 @@ public static class RendererTest
                     }
                 }
                 var memory = environment.GetProcessInfos().Select(p => {
-                    try { return Process.GetProcessById(p.ProcessId).WorkingSet64; } catch { return 0L; }
+                    try { using var process = Process.GetProcessById(p.ProcessId); return process.WorkingSet64; } catch { return 0L; }
                 }).ToArray();
-                var current = Process.GetCurrentProcess();
+                using var current = Process.GetCurrentProcess();
                 File.WriteAllText(Path.Combine(AppContext.BaseDirectory, video ? "video-test-result.json" : "renderer-test-result.json"), Json.Write(new
                 {
                     ok = true,
@@ -113,7 +113,7 @@ public static class RendererTest
             }
             catch (Exception error)
             {
-                File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "renderer-test-result.json"), Json.Write(new { ok = false, error = error.ToString() }));
+                File.WriteAllText(Path.Combine(AppContext.BaseDirectory, video ? "video-test-result.json" : "renderer-test-result.json"), Json.Write(new { ok = false, error = error.ToString() }));
             }
             finally
             {
