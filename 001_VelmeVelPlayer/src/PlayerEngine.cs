@@ -161,7 +161,7 @@ public sealed class PlayerEngine : IDisposable
         if (!response.IsSuccessStatusCode)
         {
             try { throw new(JsonDocument.Parse(json).RootElement.GetProperty("error").GetString()); }
-            catch (Exception e) when (e is JsonException or KeyNotFoundException) { throw new($"Could not connect to the organisation ({(int)response.StatusCode})"); }
+            catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException) { throw new($"Could not connect to the organisation ({(int)response.StatusCode})"); }
         }
         return JsonDocument.Parse(json).RootElement.Clone();
     }
