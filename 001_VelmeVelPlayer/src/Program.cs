@@ -52,10 +52,3 @@ public static class Program
         catch { return 1; }
     }
 }
-
-/// <summary>The windows a test coordinates, as the enumerable PlaybackCoordinator takes.</summary>
-public sealed class SegmentTestAdapter<T>(params T[] items) : IEnumerable<T>
-{
-    public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-}

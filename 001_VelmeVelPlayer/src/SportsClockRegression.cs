@@ -60,7 +60,7 @@ public static class SportsClockRegression {
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (!window.Loaded && DateTime.UtcNow < deadline) await Task.Delay(100);
         if (!window.Loaded) throw new Exception("Renderer did not load");
-        coordinator = new PlaybackCoordinator(new SegmentTestAdapter<PlayerWindow>(window));
+        coordinator = new PlaybackCoordinator([window]);
 
         await Task.Delay(4500);
         double maxSkew = 0;
@@ -75,8 +75,7 @@ public static class SportsClockRegression {
             window.Send(new { type = "plan", plan = plan(), previous = new Dictionary<string,string>(), at = 0 });
           }
           await Task.Delay(1000);
-          string value = await window.View.CoreWebView2.ExecuteScriptAsync(
-            "(()=>{const root=document.querySelector('.sports-overlay')||document.querySelector('.windows-stage:not(.pending)');const node=root?.querySelector('.sports-time');return {text:node?.textContent||'',source:root?.className||'',legacy:document.querySelector('.sports-time')?.textContent||''};})()");
+          string value = await window.View.CoreWebView2.ExecuteScriptAsync(SportsClockProbe.Script);
           var probe = Json.Read<SportsClockProbe.Sample>(value);
           double? seconds = SportsClockProbe.Seconds(probe.Text);
           if (seconds is null) throw new Exception("Visible clock missing");

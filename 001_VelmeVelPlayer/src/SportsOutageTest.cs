@@ -65,17 +65,16 @@ public static class SportsOutageTest {
           window = new PlayerWindow(assignment, screen, "test", bounds);
           window.Show();
           CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(directory, "browser"));
-          await window!.Initialize(environment, Path.Combine(AppContext.BaseDirectory, "shell"), JsonDocument.Parse(raw.ToJsonString()).RootElement.Clone(), new Dictionary<string, string>(), 0);
+          await window.Initialize(environment, Path.Combine(AppContext.BaseDirectory, "shell"), JsonDocument.Parse(raw.ToJsonString()).RootElement.Clone(), new Dictionary<string, string>(), 0);
           var deadline = DateTime.UtcNow.AddSeconds(30);
-          while (!window!.Loaded && DateTime.UtcNow < deadline) await Task.Delay(100);
-          if (!window!.Loaded) throw new Exception("Player did not load.");
-          coordinator = new PlaybackCoordinator(new SegmentTestAdapter<PlayerWindow>(window!));
+          while (!window.Loaded && DateTime.UtcNow < deadline) await Task.Delay(100);
+          if (!window.Loaded) throw new Exception("Player did not load.");
+          coordinator = new PlaybackCoordinator([window]);
           while (coordinator.Status != "playing" && DateTime.UtcNow < deadline) await Task.Delay(100);
           if (coordinator.Status != "playing") throw new Exception("Scoreboard did not start playback.");
           power!.Update(true, true);
           await Task.Delay(1000);
-          string probeValue = await window!.View.CoreWebView2.ExecuteScriptAsync(
-            "(()=>{const root=document.querySelector('.sports-overlay')||document.querySelector('.windows-stage:not(.pending)');const node=root?.querySelector('.sports-time');return {text:node?.textContent||'',source:root?.className||'',legacy:document.querySelector('.sports-time')?.textContent||''};})()");
+          string probeValue = await window.View.CoreWebView2.ExecuteScriptAsync(SportsClockProbe.Script);
           var probe = Json.Read<SportsClockProbe.Sample>(probeValue);
           if (string.IsNullOrWhiteSpace(probe.Text)) throw new Exception("No visible match clock.");
           log(new { at = DateTimeOffset.UtcNow, @event = "ready", adapter = adapter.Name, adapter.Id, screen, method = "Visible renderer, local fixture, real WiFi disconnection. No remote authority, Manager, reboot or media-cache acceptance.", runtime = environment.BrowserVersionString });
@@ -86,8 +85,7 @@ public static class SportsOutageTest {
             busy = true;
             try {
               var adapterNow = NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Id == adapter.Id && n.OperationalStatus == OperationalStatus.Up);
-              string value = await window.View.CoreWebView2.ExecuteScriptAsync(
-                "(()=>{const root=document.querySelector('.sports-overlay')||document.querySelector('.windows-stage:not(.pending)');const node=root?.querySelector('.sports-time');return {text:node?.textContent||'',source:root?.className||'',legacy:document.querySelector('.sports-time')?.textContent||''};})()");
+              string value = await window.View.CoreWebView2.ExecuteScriptAsync(SportsClockProbe.Script);
               var sample = Json.Read<SportsClockProbe.Sample>(value);
               string text = sample.Text;
               double? visible = SportsClockProbe.Seconds(text);
