@@ -174,7 +174,7 @@ public sealed class PlayerEngine : IDisposable
             var raw = await Request("sync", new
             {
                 screens = MonitorCatalog.Detect(),
-                version = "0.2.14",
+                version = Diagnostics.Version,
                 architecture = Environment.Is64BitProcess ? "x64" : "x86",
                 message = Message,
                 protocol = 1,
@@ -302,12 +302,12 @@ public sealed class PlayerEngine : IDisposable
             }
             CollectAssets(plan);
             var optionalSports = new HashSet<string>();
-            var tools = new HashSet<string>();
+            var required = new HashSet<string>();
             if (plan.TryGetProperty("content", out var rotation))
                 foreach (var c in rotation.EnumerateArray())
-                    CollectAssets(c, c.TryGetProperty("type", out var t) && t.GetString() == "scoreboard" ? optionalSports : tools);
-            if (plan.TryGetProperty("theme", out var theme)) CollectAssets(theme, tools);
-            optionalSports.ExceptWith(tools);
+                    CollectAssets(c, c.TryGetProperty("type", out var t) && t.GetString() == "scoreboard" ? optionalSports : required);
+            if (plan.TryGetProperty("theme", out var theme)) CollectAssets(theme, required);
+            optionalSports.ExceptWith(required);
             foreach (var asset in ids)
             {
                 try
@@ -377,12 +377,12 @@ public sealed class PlayerEngine : IDisposable
             {
                 var found = a.ScreenIds.Select(id => screens.SingleOrDefault(s => s.Id == id && s.Stable)).ToArray();
                 if (found.Any(s => s is null)) continue;
-                var screens2 = found.Select(s => s!).ToArray();
-                var signature = Json.Write(a) + Json.Write(screens2) + layout.AudioOutputDeviceId;
+                var assigned = found.Select(s => s!).ToArray();
+                var signature = Json.Write(a) + Json.Write(assigned) + layout.AudioOutputDeviceId;
                 if (running.TryGetValue(a.Id, out var old) && old.Signature == signature && old.Windows.All(w => !w.IsDisposed && w.Loaded)) { keep.Add(a.Id); continue; }
-                var chain = new Group { Signature = signature };
-                staged[a.Id] = chain;
-                foreach (var screen in a.GroupMode == "span" ? screens2.Take(1) : screens2)
+                var group = new Group { Signature = signature };
+                staged[a.Id] = group;
+                foreach (var screen in a.GroupMode == "span" ? assigned.Take(1) : assigned)
                 {
                     var displayId = a.GroupMode == "synchronised" ? a.Regions.Single(r => r.ScreenId == screen.Id).DisplayId : a.DisplayId;
                     JsonElement plan = default;
@@ -393,7 +393,7 @@ public sealed class PlayerEngine : IDisposable
                         plan = ClockTrust(Diagnostics.Cache<JsonElement>(cachedPath, () => throw new IOException("No valid cached plan")), false);
                         plans[displayId] = plan;
                     }
-                    var rect = a.GroupMode == "span" ? LayoutRules.Bounds(screens2) :
+                    var rect = a.GroupMode == "span" ? LayoutRules.Bounds(assigned) :
                         a.Mode == "fullscreen" ? screen.Bounds : new(screen.X + a.Geometry.X, screen.Y + a.Geometry.Y, a.Geometry.Width, a.Geometry.Height);
                     if (a.Mode == "window" && a.RememberPosition && Saved.PositionSettings.GetValueOrDefault(a.Id) == Json.Write(a.Geometry) && Saved.Positions.TryGetValue(a.Id, out var remembered))
                     {
@@ -414,18 +414,18 @@ public sealed class PlayerEngine : IDisposable
                         if (a.RememberPosition) { Saved.Positions[a.Id] = new() { X = rect.X - screen.X, Y = rect.Y - screen.Y, Width = rect.Width, Height = rect.Height }; Saved.PositionSettings[a.Id] = Json.Write(a.Geometry); LocalStore.Save(Saved); }
                     };
                     window.Crashed += w => { w.Loaded = false; w.State = "Renderer restarting"; Diagnostics.Log("renderer-crashed", w.Assignment.Id, null); };
-                    chain.Windows.Add(window); window.Show(); await window.Initialize(environment, shell, plan, assets, ServerOffset);
+                    group.Windows.Add(window); window.Show(); await window.Initialize(environment, shell, plan, assets, ServerOffset);
                 }
                 var deadline = DateTime.UtcNow.AddSeconds(20);
-                while (chain.Windows.Any(w => !w.Loaded) && DateTime.UtcNow < deadline) await Task.Delay(50);
-                if (chain.Windows.Any(w => !w.Loaded)) throw new("A display did not become ready. Previous setup has been preserved.");
-                if (chain.Windows.All(w => w.Assignment.ExternalUrl == "")) { chain.Coordinator = new PlaybackCoordinator(chain.Windows); deadline = DateTime.UtcNow.AddSeconds(25); while (chain.Coordinator.Status != "playing" && DateTime.UtcNow < deadline) await Task.Delay(50); if (chain.Coordinator.Status != "playing") throw new("Content did not become ready. Previous setup has been preserved."); }
+                while (group.Windows.Any(w => !w.Loaded) && DateTime.UtcNow < deadline) await Task.Delay(50);
+                if (group.Windows.Any(w => !w.Loaded)) throw new("A display did not become ready. Previous setup has been preserved.");
+                if (group.Windows.All(w => w.Assignment.ExternalUrl == "")) { group.Coordinator = new PlaybackCoordinator(group.Windows); deadline = DateTime.UtcNow.AddSeconds(25); while (group.Coordinator.Status != "playing" && DateTime.UtcNow < deadline) await Task.Delay(50); if (group.Coordinator.Status != "playing") throw new("Content did not become ready. Previous setup has been preserved."); }
             }
             foreach (var key in running.Keys.Where(key => !keep.Contains(key)).ToArray()) { running[key].Dispose(); running.Remove(key); }
-            foreach (var (key, chain) in staged)
+            foreach (var (key, group) in staged)
             {
-                running[key] = chain;
-                foreach (var window in chain.Windows) window.Opacity = LocalStore.HeadlessTest ? 0 : 1;
+                running[key] = group;
+                foreach (var window in group.Windows) window.Opacity = LocalStore.HeadlessTest ? 0 : 1;
             }
             activeLayout = layout;
             if (HasReadyWindows) { Diagnostics.LastPlayback = DateTimeOffset.UtcNow; Diagnostics.SaveHealth(); }
@@ -433,7 +433,7 @@ public sealed class PlayerEngine : IDisposable
         }
         catch
         {
-            foreach (var chain in staged.Values) chain.Dispose();
+            foreach (var group in staged.Values) group.Dispose();
             throw;
         }
     }
