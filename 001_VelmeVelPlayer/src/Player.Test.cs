@@ -58,10 +58,10 @@ public static class NativeReliabilityTest
                 var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
                 int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
                 string origin = "http://127.0.0.1:" + port;
-                var screen = Enumerable.First(MonitorCatalog.Detect());
+                var screen = MonitorCatalog.Detect().First();
                 // An unstable monitor is confirmed and detected again so that the assignment uses
                 // an id the catalog treats as stable.
-                if (!screen.Stable) { MonitorCatalog.Confirm(screen.Id); screen = Enumerable.First(MonitorCatalog.Detect()); }
+                if (!screen.Stable) { MonitorCatalog.Confirm(screen.Id); screen = MonitorCatalog.Detect().First(); }
                 var layout = new Layout { KeepScreensAwake = false, Startup = false, Assignments = new() {
                     new Assignment { Id = "test-screen", DisplayId = "test", Mode = "window", ScreenIds = new() { screen.Id },
                         Geometry = new Geometry { Width = 640, Height = 360 } } } };
@@ -123,7 +123,7 @@ public static class NativeReliabilityTest
                     // Serializing and reading back the layout builds a new object, so these
                     // changes do not alter the instance already held by the saved state through
                     // Config.
-                    layout = Json.Read<Layout>(Json.Write(layout))!; layout.Assignments[0].Mode = mode;
+                    layout = Json.Read<Layout>(Json.Write(layout)); layout.Assignments[0].Mode = mode;
                     layout.Assignments[0].Geometry = new Geometry { X = 20, Y = 20, Width = 700, Height = 400 };
                     // The revision goes from 2 to 5 over the four modes. Each pass polls to apply,
                     // waits for a ready window, then polls again so that the acknowledgement can

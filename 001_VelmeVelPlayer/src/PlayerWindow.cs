@@ -192,11 +192,11 @@ public sealed class PowerProtection:IDisposable
 {
  // Windows ties SetThreadExecutionState to the calling thread, so every
  // call below deliberately belongs to this one persistent owner thread.
- [System.Runtime.InteropServices.DllImport("kernel32.dll",SetLastError=true)]private static extern uint SetThreadExecutionState(uint flags);
- [System.Runtime.InteropServices.DllImport("user32.dll",SetLastError=true)]private static extern bool SystemParametersInfo(uint action,uint parameter,out bool value,uint flags);
+ [DllImport("kernel32.dll",SetLastError=true)]private static extern uint SetThreadExecutionState(uint flags);
+ [DllImport("user32.dll",SetLastError=true)]private static extern bool SystemParametersInfo(uint action,uint parameter,out bool value,uint flags);
  // While protection is active, player windows suppress the system WM_SYSCOMMAND
  // screen-save request. Secure screen savers are reported below instead of bypassed.
- private readonly System.Threading.AutoResetEvent changed=new(false);
+ private readonly AutoResetEvent changed=new(false);
  private readonly Thread owner;
  private readonly Func<uint,uint> request;
  private volatile bool wanted;

@@ -58,8 +58,7 @@ public static class RendererTest
                 });
                 for (var i = 0; i < 3; i++)
                 {
-                    var assignment = new Assignment { Id = "test-" + i, DisplayId = "test", Mode = "window", GroupMode = "repeat" };
-                    assignment.ScreenIds = new List<string>([ "testscreen" ]);
+                    var assignment = new Assignment { Id = "test-" + i, DisplayId = "test", Mode = "window", GroupMode = "repeat", ScreenIds = ["testscreen"] };
                     var screen = new PhysicalScreen("testscreen", "Test", -20000, 0, 800, 450, 100, true, true);
                     var window = new PlayerWindow(assignment, screen, "test", new Rectangle(-20000, 0, 800, 450)) { Opacity = 0, ShowInTaskbar = false };
                     windows.Add(window);
